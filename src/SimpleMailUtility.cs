@@ -42,7 +42,7 @@ namespace Dratavo.HealthMonitor
 
             try
             {
-                using (SmtpClient smtpClient = new SmtpClient("smtp.mail.example", 25))
+                using (SmtpClient smtpClient = new SmtpClient())
                 {
                     smtpClient.Credentials = new NetworkCredential("SMTP_USERNAME", "SMTP_PASSWORD");
                     smtpClient.Send(msg);
