@@ -174,6 +174,9 @@ namespace Dratavo.HealthMonitor
                 Logger.Log("Healthcheck failed due to a web exception:" + we.Message, ELogLevel.Warning);
                 if (we.Status == WebExceptionStatus.Timeout)
                 {
+                    // Mono keeps a timed-out request's connection busy, and once the connection
+                    // limit is reached no later check gets through; closing them frees it.
+                    ServicePointManager.FindServicePoint(new Uri("http://127.0.0.1")).CloseConnectionGroup(null);
                     return new HealthCheckStatus(this._hostToMonitor, FailureReason.Timeout, "The request to " + this._hostToMonitor + " timed out.", new TimeSpan?(DateTime.UtcNow - startTimestamp));
                 }
                 return new HealthCheckStatus(this._hostToMonitor, FailureReason.Error, we.Message, null);
