@@ -7,21 +7,23 @@ namespace Dratavo.HealthMonitor.Tests
         [Fact]
         public void HealthySiteAnswers200WithSummaryAndFailingSite502()
         {
-            var site = new Site();
             int status;
-            using (var fake = new FakeSite(FakeSite.Text(200, "<p>hello</p>")))
+            using (var site = new Site())
             {
-                string body = site.Get(out status);
-                Assert.Equal(200, status);
-                Assert.Matches(@"^localhost responded with a 12 byte response in \d+ milliseconds<p>hello</p>$", body);
-                Assert.Equal(new[] { "/ localhost" }, fake.Requests);
+                using (var fake = new FakeSite(FakeSite.Text(200, "<p>hello</p>")))
+                {
+                    string body = site.Get(out status);
+                    Assert.Equal(200, status);
+                    Assert.Matches(@"^localhost responded with a 12 byte response in [\d,]+ milliseconds<p>hello</p>$", body);
+                    Assert.Equal(new[] { "/ localhost" }, fake.Requests);
 
-                fake.Answer = FakeSite.Text(500, "broken");
-                Assert.Equal("Failed: The remote server returned an error: (500) Internal Server Error.", site.Get(out status));
+                    fake.Answer = FakeSite.Text(500, "broken");
+                    Assert.Equal("Failed: The remote server returned an error: (500) Internal Server Error.", site.Get(out status));
+                    Assert.Equal(502, status);
+                }
+                Assert.StartsWith("Failed: ", site.Get(out status));
                 Assert.Equal(502, status);
             }
-            Assert.StartsWith("Failed: ", site.Get(out status));
-            Assert.Equal(502, status);
         }
     }
 }

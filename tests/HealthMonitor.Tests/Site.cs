@@ -7,10 +7,6 @@ using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using System.Xml.Linq;
-using Xunit;
-
-// The sites share port 80 and process-wide settings, so the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Dratavo.HealthMonitor.Tests
 {
@@ -19,7 +15,7 @@ namespace Dratavo.HealthMonitor.Tests
     /// Web.config and bin/ copied to an application folder of its own (so each site has its own
     /// AppDomain and static state), with the settings a test gives.
     /// </summary>
-    public class Site
+    public class Site : IDisposable
     {
         public const int SmtpPort = 2525;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "hm-" + Guid.NewGuid().ToString("N"));
@@ -62,6 +58,11 @@ namespace Dratavo.HealthMonitor.Tests
             return _runner.Get(out status);
         }
 
+        public void Dispose()
+        {
+            _runner.Unload();
+        }
+
         /// <summary>The log file that Application_Start opened, once it holds the text.</summary>
         public string WaitForLog(string text)
         {
@@ -77,6 +78,11 @@ namespace Dratavo.HealthMonitor.Tests
 
     public class Runner : MarshalByRefObject
     {
+        public void Unload()
+        {
+            HttpRuntime.UnloadAppDomain();
+        }
+
         public string Get(out int status)
         {
             var output = new StringWriter();
@@ -119,10 +125,10 @@ namespace Dratavo.HealthMonitor.Tests
                     HttpListenerContext context;
                     try { context = _listener.GetContext(); } catch { return; }
                     lock (Requests) Requests.Add(context.Request.RawUrl + " " + context.Request.Headers["Host"]);
-                    ThreadPool.QueueUserWorkItem(_ =>
+                    new Thread(() =>
                     {
                         try { Answer(context); context.Response.Close(); } catch { }
-                    });
+                    }).Start();
                 }
             }) { IsBackground = true }.Start();
         }
