@@ -3,7 +3,7 @@
 # The host runs in run/, where the Logger's "C:\Dratavo\Logs\HealthMonitor" folder lands.
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
-if ! command -v fastcgi-mono-server4 mcs nginx >/dev/null; then
+if ! type fastcgi-mono-server4 mcs nginx >/dev/null 2>&1; then
   apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel mono-fastcgi-server4 nginx-light
 fi
 dotnet build "$root/src/HealthMonitor.csproj"
