@@ -114,7 +114,7 @@ namespace Dratavo.HealthMonitor
 
         /// <summary>
         /// A recovery mail goes out only if an alert was actually sent for this streak. The streak
-        /// start time is cleared only in that case too.
+        /// start time is cleared either way, so the next streak starts its own.
         /// </summary>
         private void SendSuccess()
         {
@@ -131,8 +131,8 @@ namespace Dratavo.HealthMonitor
                     string body = "The health check failure for <b>" + this.Host + "</b> has been resolved on server <b>" + Environment.MachineName + "</b>. Time to resolve: " + duration.TotalMinutes.ToString("n0") + " minutes.";
                     SimpleMailUtility.SendMessage(subject, body);
                     HealthCheckStatus._lastNotification = null;
-                    HealthCheckStatus._failureTimestamp = null;
                 }
+                HealthCheckStatus._failureTimestamp = null;
             }
         }
 

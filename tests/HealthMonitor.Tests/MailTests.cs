@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using netDumbster.smtp;
 using Xunit;
 
@@ -36,9 +37,13 @@ namespace Dratavo.HealthMonitor.Tests
         {
             int status;
             using (var site = new Site("FailureAlertThreshold=2", "EmailAddresses=a@mail.example;b@mail.example"))
-            using (var fake = new FakeSite(FakeSite.Text(200, "ok")))
+            using (var fake = new FakeSite(FakeSite.Text(500, "broken")))
             {
+                // A short streak that alerted no one must not count toward a later one's time to resolve.
                 site.Get(out status);
+                fake.Answer = FakeSite.Text(200, "ok");
+                site.Get(out status);
+                Thread.Sleep(TimeSpan.FromSeconds(31));
                 fake.Answer = FakeSite.Text(500, "broken");
                 site.Get(out status);
                 Assert.Empty(Take());
