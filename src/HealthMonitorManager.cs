@@ -65,9 +65,8 @@ namespace Dratavo.HealthMonitor
                     catch (Exception ex)
                     {
                         this._configIssues = "Invalid email address: " + address;
-                        // One bad address stops parsing, and only the addresses read before it are
-                        // kept.
-                        break;
+                        // A bad address is logged and skipped, and the addresses after it are kept.
+                        Logger.Log(this._configIssues, ELogLevel.Warning);
                     }
                 }
                 if (addressList.Count == 0)

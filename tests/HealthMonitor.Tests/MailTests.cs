@@ -63,12 +63,15 @@ namespace Dratavo.HealthMonitor.Tests
         }
 
         [Fact]
-        public void BadAddressStopsTheListAndNoneGivesTheDefault()
+        public void BadAddressIsSkippedAndNoneGivesTheDefault()
         {
             int status;
             using (var site = new Site("FailureAlertThreshold=1", "EmailAddresses=a@mail.example;not an address;c@mail.example"))
+            {
                 site.Get(out status);
-            Assert.Equal("a@mail.example", Take().Single().ToAddresses.Single().Address);
+                site.WaitForLog("Warning] Invalid email address: not an address");
+            }
+            Assert.Equal(new[] { "a@mail.example", "c@mail.example" }, Take().Single().ToAddresses.Select(a => a.Address));
             using (var site = new Site("FailureAlertThreshold=1", "EmailAddresses="))
                 site.Get(out status);
             Assert.Equal("health-check-alerts@mail.example", Take().Single().ToAddresses.Single().Address);
