@@ -12,9 +12,8 @@ namespace Dratavo.HealthMonitor
             // from whatever name is set at that moment.
             Logger.SetLogFilename = DateTime.UtcNow.Ticks + ".log";
             Logger.SetLogPath = "C:\\Dratavo\\Logs\\HealthMonitor";
-            // Error is the second highest level, so Info and Warning entries still pass the check
-            // in Logger.Log.
-            Logger.SetLogLevel = ELogLevel.Error;
+            // Info lets Error, Warning and Info entries through the check in Logger.Log.
+            Logger.SetLogLevel = ELogLevel.Info;
             Logger.Log("Application Started", ELogLevel.Info);
         }
 

@@ -9,10 +9,10 @@ namespace Dratavo.HealthMonitor
     /// </summary>
     public enum ELogLevel
     {
+        Error,
+        Warning,
         Info,
         Access,
-        Warning,
-        Error,
         Debug
     }
 
@@ -110,9 +110,9 @@ namespace Dratavo.HealthMonitor
                     {
                         using (StreamWriter sw = File.AppendText(sLogFileFullPath))
                         {
-                            // The message is used as a format string, so a message containing
-                            // braces with no arguments throws, and that entry is silently dropped.
-                            sw.WriteLine(logEntry + pFormat, pArgs);
+                            // Only the message is a format string, and only when arguments are given,
+                            // so braces in a host or a plain message are written as they are.
+                            sw.WriteLine(logEntry + (pArgs.Length == 0 ? pFormat : string.Format(pFormat, pArgs)));
                         }
                     }
                 }
@@ -153,9 +153,7 @@ namespace Dratavo.HealthMonitor
 
         public static void DumpHex(byte[] pBuffer, int pStart, int pLength)
         {
-            // This bypasses the _isInitialized check, so calling it before a path is set passes a
-            // null path to File.AppendText.
-            if (sLogLevel >= ELogLevel.Debug)
+            if (_isInitialized && sLogLevel >= ELogLevel.Debug)
             {
                 String buffer = BitConverter.ToString(pBuffer, pStart, pLength).Replace("-", " ");
                 int pos = 0;
@@ -238,10 +236,8 @@ namespace Dratavo.HealthMonitor
         {
             if (sLogFilename == null)
             {
-                // With no file name set, the timestamp is appended directly to the path with no
-                // separator. A path that lacks a trailing slash therefore gives a sibling name,
-                // not a file inside the folder.
-                return string.Format("{0}{1}.txt", sLogPath, DateTime.UtcNow.ToString("yyyy-MM-dd-HHmmss"));
+                // With no file name set, the file inside the folder is named for the time.
+                return Path.Combine(sLogPath, DateTime.UtcNow.ToString("yyyy-MM-dd-HHmmss") + ".txt");
             }
             else
             {
@@ -263,8 +259,8 @@ namespace Dratavo.HealthMonitor
             }
 
             // When the file reaches the size limit, a new file path is computed. With a fixed file
-            // name that is the same file, so it just keeps growing.
-            if (fi.Length >= sAutoGrowBytes)
+            // name that is the same file, so no new file is opened and it just keeps growing.
+            if (fi.Length >= sAutoGrowBytes && GetLogFilename() != sLogFileFullPath)
             {
                 CreateNewLogFile();
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Dratavo.HealthMonitor.Tests
@@ -18,9 +19,9 @@ namespace Dratavo.HealthMonitor.Tests
 
             Logger.SetLogFilename = "test.log";
             Logger.SetLogPath = folder;
-            Logger.SetLogLevel = ELogLevel.Error;
+            Logger.SetLogLevel = ELogLevel.Warning;
             Logger.Log("kept {0}", ELogLevel.Error, 1);
-            Logger.Log("dropped", ELogLevel.Debug);
+            Logger.Log("dropped", ELogLevel.Info);
             Logger.IgnoredAction(7, "shop.example", "delete", "not {0}", "allowed");
             Logger.SetLogLevel = ELogLevel.Debug;
             Logger.DumpHex(Enumerable.Range(0, 20).Select(i => (byte)i).ToArray(), 0, 20);
@@ -36,6 +37,13 @@ namespace Dratavo.HealthMonitor.Tests
             Logger.SetAutoTruncateMegabytes = 0;
             Logger.SetLogPath = folder;
             Assert.Matches(Stamp + @"Info\] Log Opened\s*$", File.ReadAllText(Path.Combine(folder, "test.log")));
+
+            // A full file under a fixed name is reopened once, not again and again.
+            Logger.SetAutoTruncateMegabytes = 2;
+            Logger.SetAutoGrowthMegabytes = 1;
+            File.WriteAllText(Path.Combine(folder, "test.log"), new string('x', 1048576));
+            Logger.SetLogPath = folder;
+            Assert.Single(Regex.Matches(File.ReadAllText(Path.Combine(folder, "test.log")), "Log Opened"));
         }
 
         [Fact]
