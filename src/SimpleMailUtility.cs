@@ -52,6 +52,10 @@ namespace Dratavo.HealthMonitor
             {
                 Logger.Log("Unable to send email: " + ex.Message + ", Stack: " + ex.StackTrace, ELogLevel.Error);
             }
+            finally
+            {
+                msg.Dispose();
+            }
         }
     }
 }
