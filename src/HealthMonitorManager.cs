@@ -48,21 +48,17 @@ namespace Dratavo.HealthMonitor
                 Logger.Log("Health monitor starting...", ELogLevel.Info);
                 // If EmailAddresses is missing, Split throws a NullReferenceException, and the
                 // outer catch turns it into a failed-start mail.
-                string[] addresses = ConfigurationManager.AppSettings["EmailAddresses"].Split(new char[]
-				{
-					';'
-				});
+                string[] addresses = ConfigurationManager.AppSettings["EmailAddresses"].Split(';');
                 List<MailAddress> addressList = new List<MailAddress>();
-                string[] emailArray = addresses;
-                for (int i = 0; i < emailArray.Length; i++)
+                for (int i = 0; i < addresses.Length; i++)
                 {
-                    string address = emailArray[i];
+                    string address = addresses[i];
                     try
                     {
                         MailAddress ma = new MailAddress(address);
                         addressList.Add(ma);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         this._configIssues = "Invalid email address: " + address;
                         // A bad address is logged and skipped, and the addresses after it are kept.
@@ -82,10 +78,10 @@ namespace Dratavo.HealthMonitor
                     return;
                 }
                 ServerManager serverManager = new ServerManager();
-                var list1 = (from p in serverManager.Sites
-                            where !p.Bindings.Any((Binding b) => b.Host.Equals("health-check.internal.example", StringComparison.InvariantCultureIgnoreCase) && b.Host.IndexOf("cdn.example", StringComparison.InvariantCultureIgnoreCase) == -1)
+                var candidateSites = (from p in serverManager.Sites
+                            where !p.Bindings.Any(b => b.Host.Equals("health-check.internal.example", StringComparison.InvariantCultureIgnoreCase) && b.Host.IndexOf("cdn.example", StringComparison.InvariantCultureIgnoreCase) == -1)
                             select p).ToArray();
-                if (!list1.Any<Site>())
+                if (!candidateSites.Any())
                 {
                     SimpleMailUtility.SendMessage("[Warning] Health Monitor Configuration Issue on " + Environment.MachineName + " at " + DateTime.Now.ToString("h:mm:ss tt"), "The health was not able to determine the site URL to monitor.");
                     this._hostIsNotProvisioned = true;
@@ -95,13 +91,11 @@ namespace Dratavo.HealthMonitor
                     // The result is the started site with the lowest Id, excluding the site named
                     // "HealthMonitor". If no site matches, the host stays null and every check
                     // reports a Configuration failure.
-                    Site site = (from p in list1
+                    Site site = (from p in candidateSites
                                  where !p.Name.Equals("HealthMonitor")
-                                 select p into s
-                                 orderby s.Id
-                                 select s into p
+                                 orderby p.Id
                                  where p.State == ObjectState.Started
-                                 select p).FirstOrDefault<Site>();
+                                 select p).FirstOrDefault();
                     if (site == null)
                     {
                         SimpleMailUtility.SendMessage("[Fatal] Health Monitor Failure on " + Environment.MachineName + " at " + DateTime.Now.ToString("h:mm:ss tt"), "The health monitor was unable to identify a web site to monitor.");
@@ -109,13 +103,13 @@ namespace Dratavo.HealthMonitor
                     }
                     else
                     {
-                        if (site.Bindings.Any((Binding p) => p.Host.StartsWith("www.", StringComparison.InvariantCultureIgnoreCase)))
+                        if (site.Bindings.Any(p => p.Host.StartsWith("www.", StringComparison.InvariantCultureIgnoreCase)))
                         {
-                            this._hostToMonitor = site.Bindings.First((Binding p) => p.Host.StartsWith("www.", StringComparison.InvariantCultureIgnoreCase)).Host;
+                            this._hostToMonitor = site.Bindings.First(p => p.Host.StartsWith("www.", StringComparison.InvariantCultureIgnoreCase)).Host;
                         }
                         else
                         {
-                            Binding b = site.Bindings.FirstOrDefault((Binding p) => !string.IsNullOrEmpty(p.Host)) ?? site.Bindings.First<Binding>();
+                            Binding b = site.Bindings.FirstOrDefault(p => !string.IsNullOrEmpty(p.Host)) ?? site.Bindings.First();
                             this._hostToMonitor = b.Host;
                         }
                         Logger.Log("Health monitor started. It is monitoring: " + this._hostToMonitor, ELogLevel.Info);
@@ -141,7 +135,7 @@ namespace Dratavo.HealthMonitor
             }
             if (this._hostToMonitor == null)
             {
-                return new HealthCheckStatus(this._hostToMonitor, FailureReason.Configuration, "Health monitor was unable to auto-detect the host to monitor, and one is not defined in the configuration. To correct this, ensure that IIS has a web site configured with at least one non-empty binding.", null);
+                return new HealthCheckStatus(this._hostToMonitor, FailureReason.Configuration, "Health monitor was unable to auto-detect the host to monitor, and one is not defined in the configuration. To correct this, ensure that IIS has a web site configured with at least one non-empty binding.");
             }
             DateTime startTimestamp = DateTime.UtcNow;
             try
@@ -176,14 +170,14 @@ namespace Dratavo.HealthMonitor
                     // Mono keeps a timed-out request's connection busy, and once the connection
                     // limit is reached no later check gets through; closing them frees it.
                     ServicePointManager.FindServicePoint(new Uri("http://127.0.0.1")).CloseConnectionGroup(null);
-                    return new HealthCheckStatus(this._hostToMonitor, FailureReason.Timeout, "The request to " + this._hostToMonitor + " timed out.", new TimeSpan?(DateTime.UtcNow - startTimestamp));
+                    return new HealthCheckStatus(this._hostToMonitor, FailureReason.Timeout, "The request to " + this._hostToMonitor + " timed out.", DateTime.UtcNow - startTimestamp);
                 }
-                return new HealthCheckStatus(this._hostToMonitor, FailureReason.Error, we.Message, null);
+                return new HealthCheckStatus(this._hostToMonitor, FailureReason.Error, we.Message);
             }
             catch (Exception ex)
             {
                 Logger.Log("Healthcheck failed due to a unhandled exception:" + ex.Message, ELogLevel.Warning);
-                return new HealthCheckStatus(this._hostToMonitor, FailureReason.Unknown, "Check to " + this._hostToMonitor + " failed: " + ex.Message, null);
+                return new HealthCheckStatus(this._hostToMonitor, FailureReason.Unknown, "Check to " + this._hostToMonitor + " failed: " + ex.Message);
             }
         }
 
@@ -239,7 +233,7 @@ namespace Dratavo.HealthMonitor
                     // http.
                     redirectUrl = protocol + "127.0.0.1" + redirectUrl;
                 }
-                return this.GetWebPage(redirectUrl, count = count + 1);
+                return this.GetWebPage(redirectUrl, count + 1);
             }
             return resContent;
         }
