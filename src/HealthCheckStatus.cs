@@ -29,7 +29,7 @@ namespace Dratavo.HealthMonitor
             {
                 // A missing or non-numeric setting makes int.Parse throw, and the catch keeps the
                 // default.
-                HealthCheckStatus.TimeoutIncidentThreshold = int.Parse(ConfigurationManager.AppSettings["TimeoutIncidentThreshold"]);
+                TimeoutIncidentThreshold = int.Parse(ConfigurationManager.AppSettings["TimeoutIncidentThreshold"]);
                 Logger.Log("Timeout incident threshold has been update to " + TimeoutIncidentThreshold, ELogLevel.Info);
             }
             catch
@@ -39,7 +39,7 @@ namespace Dratavo.HealthMonitor
 
             try
             {
-                HealthCheckStatus.FailureAlertThreshold = int.Parse(ConfigurationManager.AppSettings["FailureAlertThreshold"]);
+                FailureAlertThreshold = int.Parse(ConfigurationManager.AppSettings["FailureAlertThreshold"]);
                 Logger.Log("Failure alert threshold has been update to " + FailureAlertThreshold, ELogLevel.Info);
             }
             catch
@@ -64,13 +64,13 @@ namespace Dratavo.HealthMonitor
             // reports a failure.
             if (failureReason == FailureReason.Timeout)
             {
-                HealthCheckStatus._timeoutCount++;
+                _timeoutCount++;
                 // Once the threshold is reached IsSuccessful stays at its default of false, so the
                 // page answers 502.
-                if (HealthCheckStatus._timeoutCount < TimeoutIncidentThreshold)
+                if (_timeoutCount < TimeoutIncidentThreshold)
                 {
                     this.IsSuccessful = true;
-                    this.ResponseContent = "Timeout #" + HealthCheckStatus._timeoutCount.ToString();
+                    this.ResponseContent = "Timeout #" + _timeoutCount.ToString();
                     this.ContentLength = this.ResponseContent.Length;
                 }
             }
@@ -106,8 +106,8 @@ namespace Dratavo.HealthMonitor
             ResponseContent = responseContent;
             // Any success resets both streak counters, so only consecutive failures ever reach a
             // threshold.
-            HealthCheckStatus._failureCount = 0;
-            HealthCheckStatus._timeoutCount = 0;
+            _failureCount = 0;
+            _timeoutCount = 0;
 
             this.SendSuccess();
         }
@@ -118,48 +118,44 @@ namespace Dratavo.HealthMonitor
         /// </summary>
         private void SendSuccess()
         {
-            DateTime? lastFailureTimestamp = HealthCheckStatus._failureTimestamp;
-            if (lastFailureTimestamp.HasValue)
+            if (_failureTimestamp.HasValue)
             {
-                DateTime? lastNotification = HealthCheckStatus._lastNotification;
-                if (lastNotification.HasValue)
+                if (_lastNotification.HasValue)
                 {
                     // Example: a streak that began at 10:00 and recovers at 10:42 reports 42
                     // minutes.
-                    TimeSpan duration = DateTime.UtcNow - HealthCheckStatus._failureTimestamp.Value;
+                    TimeSpan duration = DateTime.UtcNow - _failureTimestamp.Value;
                     string subject = "[Resolved] " + this.Host + " on " + Environment.MachineName + " at " + DateTime.Now.ToString("h:mm:ss tt");
                     string body = "The health check failure for <b>" + this.Host + "</b> has been resolved on server <b>" + Environment.MachineName + "</b>. Time to resolve: " + duration.TotalMinutes.ToString("n0") + " minutes.";
                     SimpleMailUtility.SendMessage(subject, body);
-                    HealthCheckStatus._lastNotification = null;
+                    _lastNotification = null;
                 }
-                HealthCheckStatus._failureTimestamp = null;
+                _failureTimestamp = null;
             }
         }
 
         private void SendAlert()
         {
-            if (HealthCheckStatus._failureCount >= FailureAlertThreshold)
+            if (_failureCount >= FailureAlertThreshold)
             {
                 // This is null before the first alert of a streak, and that null case always
                 // allows a mail.
-                TimeSpan? lastNotificationDuration = (HealthCheckStatus._lastNotification.HasValue ? new TimeSpan?(DateTime.UtcNow - HealthCheckStatus._lastNotification.Value) : null);
-                TimeSpan? ts = lastNotificationDuration;
-                TimeSpan _notificationThrottle = HealthCheckStatus._notificationThrottle;
+                TimeSpan? lastNotificationDuration = (_lastNotification.HasValue ? new TimeSpan?(DateTime.UtcNow - _lastNotification.Value) : null);
                 // Example: with the 5-minute throttle and a check every 30 seconds, a failure
                 // streak sends at most one mail per 5 minutes.
-                if (!ts.HasValue || ts.Value >= _notificationThrottle)
+                if (!lastNotificationDuration.HasValue || lastNotificationDuration.Value >= _notificationThrottle)
                 {
-                    HealthCheckStatus._lastNotification = DateTime.UtcNow;
+                    _lastNotification = DateTime.UtcNow;
                     string subject = "[" + this.FailureReason + "] " + this.Host + " on " + Environment.MachineName + " at " + DateTime.Now.ToString("h:mm:ss tt");
                     string body = "<p>The health check for <b>" + this.Host + "</b> has failed on <b>" + Environment.MachineName + "</b> due to a <b>" + this.FailureReason.ToString() + "</b>: " + this.FailureMessage + "</p>" +
-                        "<p>This email alert was triggered, because this failure condition occurred <b>" + HealthCheckStatus._failureCount.ToString() + " times</b> in a row.</p>";
-                    if (ts.HasValue)
+                        "<p>This email alert was triggered, because this failure condition occurred <b>" + _failureCount.ToString() + " times</b> in a row.</p>";
+                    if (lastNotificationDuration.HasValue)
                     {
-                        body += "<p>You were last notified about this event <b>" + ts.Value.TotalMinutes.ToString("###,##0") + " minutes</b> ago. We will not notify you again for <b>" + HealthCheckStatus._notificationThrottle.TotalMinutes.ToString("###,##0") + " minutes</b></p>";
+                        body += "<p>You were last notified about this event <b>" + lastNotificationDuration.Value.TotalMinutes.ToString("###,##0") + " minutes</b> ago. We will not notify you again for <b>" + _notificationThrottle.TotalMinutes.ToString("###,##0") + " minutes</b></p>";
                     }
                     else
                     {
-                        body += "<p>This is your first notification of this event. We will not notify you again for <b>" + HealthCheckStatus._notificationThrottle.TotalMinutes.ToString("###,##0") + " minutes.</b></p>";
+                        body += "<p>This is your first notification of this event. We will not notify you again for <b>" + _notificationThrottle.TotalMinutes.ToString("###,##0") + " minutes.</b></p>";
                     }
                     SimpleMailUtility.SendMessage(subject, body);
                 }
